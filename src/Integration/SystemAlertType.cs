@@ -1,0 +1,9 @@
+namespace CYVITIX.Services.Messaging.Integration;
+
+public enum SystemAlertType
+{
+    SystemFailed,
+    AiCredits,
+    SyncIssue,
+    PlatformIssue
+}

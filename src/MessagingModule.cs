@@ -1,0 +1,9 @@
+using ServiceRegister;
+
+namespace CYVITIX.Services.Messaging;
+
+public class MessagingModule : IModule
+{
+    public MessagingModule() { }
+ 
+}

@@ -1,0 +1,6 @@
+namespace CYVITIX.Services.Messaging.Models;
+
+public class ServiceBusConfiguration
+{
+    public string ConnectionString { get; set; } = string.Empty; 
+}
