@@ -1,4 +1,4 @@
-using CYVITIX.Service.Base.Models.SfSync;
+using CYVITIX.Services.Messaging.Models.PublishStream.SfSync;
 
 namespace CYVITIX.Services.Messaging.Services;
 

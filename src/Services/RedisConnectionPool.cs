@@ -223,7 +223,7 @@ public static class RedisConnectionPoolExtensions
             configuration.GetSection(configurationSection));
 
         services.AddSingleton<RedisConnectionPool>();
-        services.AddScoped<IRedisMessageClient, RedisMessageClient>();
+        services.AddScoped<IRedisMessageClient, RedisMessageClientWithPooling>();
         services.AddScoped<IRedisMessageClientWithPooling, RedisMessageClientWithPooling>();
         services.AddSingleton<IPerCallStreamManager, PerCallStreamManager>();
         
@@ -240,7 +240,7 @@ public static class RedisConnectionPoolExtensions
         services.Configure(configureOptions);
 
         services.AddSingleton<RedisConnectionPool>();
-        services.AddScoped<IRedisMessageClient, RedisMessageClient>();
+        services.AddScoped<IRedisMessageClient, RedisMessageClientWithPooling>();
         services.AddScoped<IRedisMessageClientWithPooling, RedisMessageClientWithPooling>();
         services.AddSingleton<IPerCallStreamManager, PerCallStreamManager>();
 
@@ -262,7 +262,7 @@ public static class RedisConnectionPoolExtensions
         });
 
         services.AddSingleton<RedisConnectionPool>();
-        services.AddScoped<IRedisMessageClient, RedisMessageClient>();
+        services.AddScoped<IRedisMessageClient, RedisMessageClientWithPooling>();
         services.AddScoped<IRedisMessageClientWithPooling, RedisMessageClientWithPooling>();
         services.AddSingleton<IPerCallStreamManager, PerCallStreamManager>();
         
@@ -284,7 +284,7 @@ public static class RedisConnectionPoolExtensions
         });
 
         services.AddSingleton<RedisConnectionPool>();
-        services.AddScoped<IRedisMessageClient, RedisMessageClient>();
+        services.AddScoped<IRedisMessageClient, RedisMessageClientWithPooling>();
         services.AddScoped<IRedisMessageClientWithPooling, RedisMessageClientWithPooling>();
         services.AddSingleton<IPerCallStreamManager, PerCallStreamManager>();
         

@@ -36,6 +36,16 @@ public class RedisMessageClient : IRedisMessageClient
             loggerFactory.CreateLogger<RedisConnectionPool>());
     }
 
+    /// <summary>
+    /// Creates a client that publishes through an existing connection pool.
+    /// </summary>
+    protected RedisMessageClient(RedisConnectionPool connectionPool, ILogger<RedisMessageClient> logger)
+    {
+        _logger = logger;
+        _redisConfiguration = new RedisConfiguration();
+        _connectionPool = connectionPool;
+    }
+
     public ISubscriber GetSubscriber() => _connectionPool.GetSubscriber();
     public IDatabase GetDatabase() => _connectionPool.GetDatabase();
 
