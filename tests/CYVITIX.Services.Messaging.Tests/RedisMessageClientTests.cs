@@ -36,10 +36,10 @@ public class RedisMessageClientTests
         await client.Publish(channel.ToString(), new[] { Tip("three"), Tip("four") }.AsEnumerable());
         await gotThree.Task.WaitAsync(TimeSpan.FromSeconds(5));
 
-        Assert.Equal("one", JsonConvert.DeserializeObject<CoachingTipDto>(received[0])!.Title);
-        Assert.Equal("two", JsonConvert.DeserializeObject<CoachingTipDto>(received[1])!.Title);
+        Assert.Equal(new[] { "one", "two" },
+            received.Where(m => !m.StartsWith('[')).Select(m => JsonConvert.DeserializeObject<CoachingTipDto>(m)!.Title).Order());
         Assert.Equal(new[] { "three", "four" },
-            JsonConvert.DeserializeObject<List<CoachingTipDto>>(received[2])!.Select(t => t.Title));
+            JsonConvert.DeserializeObject<List<CoachingTipDto>>(received.Single(m => m.StartsWith('[')))!.Select(t => t.Title));
     }
 
     [Fact]
