@@ -120,8 +120,8 @@ setInterval(() => entities.forEach(pump), 100).unref();
 function settle(context, completes) {
     const delivery = context.delivery;
     const stored = delivery.stored;
-    const entity = stored && entityOf(context.sender.source && context.sender.source.address);
-    const holdsLock = entity && entity.messages.includes(stored) && stored.lockToken === delivery.lockToken && stored.lockedUntil > Date.now();
+    const entity = context.sender.entity;
+    const holdsLock = stored && entity && entity.messages.includes(stored) && stored.lockToken === delivery.lockToken && stored.lockedUntil > Date.now();
     if (!holdsLock) {
         delivery.update(true, amqpMessage.rejected({ error: { condition: 'com.microsoft:message-lock-lost', description: 'The lock on the message was lost.' } }).described());
         return;
