@@ -187,8 +187,9 @@ function forgetLink(context) {
 }
 container.on('sender_close', forgetLink);
 container.on('sender_error', forgetLink);
-container.on('connection_close', (context) => entities.forEach((e) => e.links.forEach((l) => l.connection === context.connection && e.links.delete(l))));
-container.on('disconnected', (context) => entities.forEach((e) => e.links.forEach((l) => l.connection === context.connection && e.links.delete(l))));
+const forgetConnection = (context) => entities.forEach((e) => e.links.forEach((l) => l.connection === context.connection && e.links.delete(l)));
+container.on('connection_close', forgetConnection);
+container.on('disconnected', forgetConnection);
 container.on('error', (error) => console.error('link error:', error.stack));
 
 container.on('accepted', (context) => settle(context, true));
