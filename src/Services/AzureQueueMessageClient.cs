@@ -78,6 +78,7 @@ public class AzureQueueMessageClient : IAsyncDisposable, IMessageClient
         catch (Exception ex)
         {
             _logger.LogError(ex.Demystify(), "Exception occured trying to add a message to queue.");
+            throw;
         }
     }
 
@@ -102,6 +103,7 @@ public class AzureQueueMessageClient : IAsyncDisposable, IMessageClient
         catch (Exception ex)
         {
             _logger.LogError(ex.Demystify(), "Exception occured trying to add a messages to queue.");
+            throw;
         }
     }
 
@@ -118,6 +120,7 @@ public class AzureQueueMessageClient : IAsyncDisposable, IMessageClient
         catch (Exception ex)
         {
             _logger.LogError(ex.Demystify(), "Exception occured trying to add a Scheduled message to queue.");
+            throw;
         }
     }
 

@@ -99,6 +99,7 @@ public class AzureTopicMessageClient : IAsyncDisposable, IMessageClient
         catch (Exception ex)
         {
             _logger.LogError(ex.Demystify(), "Exception occured trying to add a message to topic.");
+            throw;
         }
     }
 
@@ -123,6 +124,7 @@ public class AzureTopicMessageClient : IAsyncDisposable, IMessageClient
         catch (Exception ex)
         {
             _logger.LogError(ex.Demystify(), "Exception occured trying to add a messages to topic.");
+            throw;
         }
     }
 
@@ -139,6 +141,7 @@ public class AzureTopicMessageClient : IAsyncDisposable, IMessageClient
         catch (Exception ex)
         {
             _logger.LogError(ex.Demystify(), "Exception occured trying to add a Scheduled message to topic.");
+            throw;
         }
     }
 
@@ -166,6 +169,11 @@ public class AzureTopicMessageClient : IAsyncDisposable, IMessageClient
         }
 
         var message = await _messageReceiver.ReceiveAsync(ReceiveOperationTimeout).ConfigureAwait(false);
+        if (message != null)
+        {
+            await _messageReceiver.CompleteAsync(message.SystemProperties.LockToken).ConfigureAwait(false);
+        }
+
         if (message?.Body == null || message.Body.Length == 0)
         {
             return default;
@@ -187,6 +195,7 @@ public class AzureTopicMessageClient : IAsyncDisposable, IMessageClient
             return Array.Empty<T>();
         }
 
+        await _messageReceiver.CompleteAsync(messages.Select(m => m.SystemProperties.LockToken)).ConfigureAwait(false);
         return messages.Select(m =>
         {
             if (m.Body == null || m.Body.Length == 0)

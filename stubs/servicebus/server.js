@@ -222,8 +222,11 @@ container.on('message', (context) => {
     const receiver = context.receiver;
     const address = receiver.target.address;
     if (address === '$cbs') {
-        // claims-based auth: every token is taken
-        reply(receiver, context.message, { 'status-code': types.wrap_int(202), 'status-description': 'Accepted' }, null);
+        // claims-based auth: every token is taken, for an entity that exists
+        const audience = decodeURIComponent(new URL(context.message.application_properties.name).pathname.slice(1));
+        reply(receiver, context.message, entityOf(audience)
+            ? { 'status-code': types.wrap_int(202), 'status-description': 'Accepted' }
+            : { 'status-code': types.wrap_int(404), 'status-description': `The messaging entity '${audience}' could not be found.` }, null);
     } else if (isSpecial(address)) {
         handleManagement(receiver, context.message);
     } else if (context.format === BATCH_FORMAT) {

@@ -3,6 +3,7 @@ using Azure.Messaging.ServiceBus.Administration;
 using CYVITIX.Services.Messaging.Models;
 using CYVITIX.Services.Messaging.Models.PublishStream.SfSync;
 using CYVITIX.Services.Messaging.Services;
+using Microsoft.Azure.ServiceBus;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -125,6 +126,7 @@ public class ServiceBusTests
         Assert.Equal("one", (await first.ReceiveAsync<SFTaskSyncRequestMessage>())!.CallRecordId);
         Assert.Equal(new[] { "two", "three", "scheduled" }, await ReceiveCallIdsAsync(first, 3));
         Assert.Equal(new[] { "one", "two", "three", "scheduled" }, await ReceiveCallIdsAsync(second, 4));
+        Assert.Null(await first.ReceiveAsync<SFTaskSyncRequestMessage>()); // completed: nothing comes back once the 5 s locks end
 
         var handler = Topic(topicName, "handled");
         await handler.EnsureCreatedAsync();
@@ -134,5 +136,16 @@ public class ServiceBusTests
 
         await publisher.TopicDeleteAsync();
         Assert.False(await admin.TopicExistsAsync(topicName));
+    }
+
+    [Fact]
+    public async Task Send_ToAMissingQueueOrTopic_FailsToTheCaller()
+    {
+        foreach (var client in new IMessageClient[] { Queue(Name("queue")), Topic(Name("topic")) })
+        {
+            await Assert.ThrowsAsync<MessagingEntityNotFoundException>(() => client.SendMessageAsync(Message("lost")));
+            await Assert.ThrowsAsync<MessagingEntityNotFoundException>(() => client.SendMessagesAsync(new[] { Message("lost") }));
+            await Assert.ThrowsAsync<MessagingEntityNotFoundException>(() => client.SendScheduleMessageAsync(Message("lost"), DateTime.UtcNow.AddMinutes(1)));
+        }
     }
 }
