@@ -110,7 +110,7 @@ public class PerCallStreamManager : IPerCallStreamManager
                     _logger.LogWarning("Redis database not available for getting active calls");
                     // Return cached value if available, otherwise empty
                     if (_activeCallsCache.TryGetValue(registryKey, out var cached))
-                        return cached.ToList();
+                        lock (cached) return cached.ToList();
                     return Enumerable.Empty<string>();
                 }
                 var members = await db.SetMembersAsync(registryKey).ConfigureAwait(false);
@@ -123,12 +123,12 @@ public class PerCallStreamManager : IPerCallStreamManager
                 _activeCallsCache[registryKey] = callIds;
                 _cacheLastRefresh[registryKey] = DateTime.UtcNow;
                 
-                return callIds;
+                return callIds.ToList();
             }
             
             // Return cached value
             if (_activeCallsCache.TryGetValue(registryKey, out var activeCalls))
-                return activeCalls.ToList();
+                lock (activeCalls) return activeCalls.ToList();
             return Enumerable.Empty<string>();
         }
         catch (Exception ex)
@@ -136,7 +136,7 @@ public class PerCallStreamManager : IPerCallStreamManager
             _logger.LogError(ex, "Error getting active call IDs from registry {RegistryKey}", registryKey);
             // Return cached value if available, otherwise empty
             if (_activeCallsCache.TryGetValue(registryKey, out var cached))
-                return cached.ToList();
+                lock (cached) return cached.ToList();
             return Enumerable.Empty<string>();
         }
     }
@@ -266,7 +266,8 @@ public class PerCallStreamManager : IPerCallStreamManager
             if (db == null)
             {
                 // Check cache as fallback
-                return _activeCallsCache.TryGetValue(registryKey, out var cached) && cached.Contains(callId);
+                if (!_activeCallsCache.TryGetValue(registryKey, out var cached)) return false;
+                lock (cached) return cached.Contains(callId);
             }
             return await db.SetContainsAsync(registryKey, callId).ConfigureAwait(false);
         }
@@ -274,7 +275,8 @@ public class PerCallStreamManager : IPerCallStreamManager
         {
             _logger.LogError(ex, "Error checking if call {CallId} is registered in {RegistryKey}", callId, registryKey);
             // Check cache as fallback
-            return _activeCallsCache.TryGetValue(registryKey, out var cached) && cached.Contains(callId);
+            if (!_activeCallsCache.TryGetValue(registryKey, out var cached)) return false;
+            lock (cached) return cached.Contains(callId);
         }
     }
 

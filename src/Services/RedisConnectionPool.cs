@@ -62,7 +62,16 @@ public class RedisConnectionPool : IDisposable
                 config.DefaultDatabase = _options.Database;
                 config.ReconnectRetryPolicy = new ExponentialRetry((int)_options.ReconnectRetryPolicy.TotalMilliseconds);
                 
+                var droppedMultiplexer = _connectionMultiplexer;
                 _connectionMultiplexer = ConnectionMultiplexer.Connect(config);
+                if (droppedMultiplexer != null)
+                {
+                    // Replaced while reconnecting: stop its events and reconnect loop
+                    droppedMultiplexer.ConnectionFailed -= OnConnectionFailed;
+                    droppedMultiplexer.ConnectionRestored -= OnConnectionRestored;
+                    droppedMultiplexer.ErrorMessage -= OnErrorMessage;
+                    droppedMultiplexer.Dispose();
+                }
                 
                 // Subscribe to connection events for monitoring
                 _connectionMultiplexer.ConnectionFailed += OnConnectionFailed;

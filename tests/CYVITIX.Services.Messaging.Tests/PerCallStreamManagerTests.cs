@@ -17,10 +17,13 @@ public class PerCallStreamManagerTests
         await manager.RegisterStreamAsync(registry, "call-1");
         await manager.RegisterStreamAsync(registry, "call-2");
         await manager.RegisterStreamAsync(otherRegistry, "call-3");
-        Assert.Equal(new[] { "call-1", "call-2" }, (await manager.GetActiveCallIdsAsync(registry)).Order());
+        var activeCalls = await manager.GetActiveCallIdsAsync(registry);
+        Assert.Equal(new[] { "call-1", "call-2" }, activeCalls.Order());
         Assert.Equal(2, await manager.GetActiveCallCountAsync(registry));
 
         await manager.UnregisterStreamAsync(registry, "call-1");
+
+        Assert.Equal(new[] { "call-1", "call-2" }, activeCalls.Order()); // the caller's copy, not the live cache
 
         Assert.Equal(new[] { "call-2" }, await manager.GetActiveCallIdsAsync(registry));
         Assert.False(await manager.IsCallRegisteredAsync(registry, "call-1"));

@@ -178,3 +178,36 @@ public class PooledClientTests
         Assert.True(client.GetConnectionMultiplexer().IsConnected);
     }
 }
+
+/// <summary>Drops the shared pool's connections, so it runs alone, after the other tests.</summary>
+[CollectionDefinition(nameof(ConnectionDropTests), DisableParallelization = true)]
+[Collection(nameof(ConnectionDropTests))]
+public class ConnectionDropTests
+{
+    [Fact]
+    public async Task GetConnection_AfterADrop_ReplacesAndDisposesTheDroppedMultiplexer()
+    {
+        var pool = TestRedis.Services.GetRequiredService<RedisConnectionPool>();
+        var dropped = pool.GetConnection();
+        using var admin = await ConnectionMultiplexer.ConnectAsync($"{TestRedis.ConnectionString},allowAdmin=true");
+        var server = admin.GetServer(admin.GetEndPoints()[0]);
+        var maxClients = (await server.ConfigGetAsync("maxclients"))[0].Value;
+
+        await server.ConfigSetAsync("maxclients", 1); // the dropped connections cannot come back until it is restored
+        try
+        {
+            await server.ExecuteAsync("CLIENT", "KILL", "TYPE", "normal");
+            var watch = Stopwatch.StartNew();
+            while (dropped.IsConnected && watch.Elapsed < TimeSpan.FromSeconds(5)) await Task.Delay(10);
+        }
+        finally
+        {
+            await server.ConfigSetAsync("maxclients", maxClients);
+        }
+        var replacement = pool.GetConnection();
+
+        Assert.NotSame(dropped, replacement);
+        Assert.True(replacement.IsConnected);
+        Assert.Throws<ObjectDisposedException>(() => dropped.GetDatabase().Ping());
+    }
+}
