@@ -71,8 +71,8 @@ public class AzureQueueMessageClient : IAsyncDisposable, IMessageClient
             _logger.LogInformation("Preparing to add message to queue.", item);
             byte[] data = JsonSerializer.SerializeToUtf8Bytes(item, JsonSerializerOptions);
 
-            Message bladeMessage = new(data) { MessageId = item.Id, ContentType = ContentType };
-            await _queueClient.SendAsync(bladeMessage).ConfigureAwait(false);
+            Message message = new(data) { MessageId = item.Id, ContentType = ContentType };
+            await _queueClient.SendAsync(message).ConfigureAwait(false);
             _logger.LogInformation("Message successfully added to queue.", item);
         }
         catch (Exception ex)
@@ -113,8 +113,8 @@ public class AzureQueueMessageClient : IAsyncDisposable, IMessageClient
         {
             _logger.LogInformation("Preparing to add message to scheduled message queue.", item);
             byte[] data = JsonSerializer.SerializeToUtf8Bytes(item, JsonSerializerOptions);
-            Message bladeMessage = new(data) { MessageId = item.Id, ContentType = ContentType };
-            await _queueClient.ScheduleMessageAsync(bladeMessage, scheduleTime).ConfigureAwait(false);
+            Message message = new(data) { MessageId = item.Id, ContentType = ContentType };
+            await _queueClient.ScheduleMessageAsync(message, scheduleTime).ConfigureAwait(false);
             _logger.LogInformation("Scheduled Message successfully added to queue.", item);
         }
         catch (Exception ex)

@@ -92,8 +92,8 @@ public class AzureTopicMessageClient : IAsyncDisposable, IMessageClient
         {
             _logger.LogInformation("Preparing to add message to topic.", item);
             byte[] data = JsonSerializer.SerializeToUtf8Bytes(item, JsonSerializerOptions);
-            Message bladeMessage = new(data) { MessageId = item.Id, ContentType = ContentType };
-            await _topicClient.SendAsync(bladeMessage).ConfigureAwait(false);
+            Message message = new(data) { MessageId = item.Id, ContentType = ContentType };
+            await _topicClient.SendAsync(message).ConfigureAwait(false);
             _logger.LogInformation("Message successfully added to queue.", item);
         }
         catch (Exception ex)
@@ -134,8 +134,8 @@ public class AzureTopicMessageClient : IAsyncDisposable, IMessageClient
         {
             _logger.LogInformation("Preparing to add message to scheduled message topic.", item);
             byte[] data = JsonSerializer.SerializeToUtf8Bytes(item, JsonSerializerOptions);
-            Message bladeMessage = new(data) { MessageId = item.Id, ContentType = ContentType };
-            await _topicClient.ScheduleMessageAsync(bladeMessage, scheduleTime).ConfigureAwait(false);
+            Message message = new(data) { MessageId = item.Id, ContentType = ContentType };
+            await _topicClient.ScheduleMessageAsync(message, scheduleTime).ConfigureAwait(false);
             _logger.LogInformation("Scheduled Message successfully added to topic.", item);
         }
         catch (Exception ex)
