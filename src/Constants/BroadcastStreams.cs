@@ -33,7 +33,7 @@ public static class BroadcastStreams
     public static bool IsBroadcastStream(string streamName)
     {
         // Check if it matches static broadcast streams
-               return streamName == Audio
+        return streamName == Audio
             || streamName == Transcript
             || streamName == Bookmark;
     }

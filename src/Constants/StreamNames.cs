@@ -224,9 +224,9 @@ public static class StreamNames
     public static readonly string IntegrationJobsStream = "integration-jobs";
 
     /// <summary>
-    /// INERT in the first implementation (see doc §3.4 gate-03 + P8-V): emitted ONLY if a pipeline
+    /// INERT in the first implementation: emitted ONLY if a pipeline
     /// fault can make a business event permanently impossible to leave in the outbox. NEVER emitted
-    /// for a normal consumer group with healthy batch actions (stage 21.5 convergence handles those).
+    /// for a normal consumer group with healthy batch actions.
     /// </summary>
     public static readonly string IntegrationDlqStream = "integration-dlq";
 
